@@ -14,7 +14,11 @@ internal static class Package {
     internal const string Name = "SeldaTia.0";
     internal const string EntryPoint = "SeldaTia.0.exe";
     internal const string PayloadHash = "636fdb37c69dd93734990ab5d16f15da";
+#if SIMULATOR
+    internal static readonly bool Simulator = true;
+#else
     internal static readonly bool Simulator = false;
+#endif
 }
 
 internal static class Launcher {
