@@ -151,7 +151,7 @@ internal static class Launcher {
                 if (!process.HasExited) {
                     try {
                         process.Kill();
-                    } catch(System.InvalidOperationException) {
+                    } catch(InvalidOperationException) {
                         if (!process.HasExited) {
                             throw;
                         }
